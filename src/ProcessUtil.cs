@@ -1,0 +1,68 @@
+using System;
+using System.Diagnostics;
+using System.Runtime.InteropServices;
+using System.Text;
+using Evritra.VantageService.Utilities.Impersonate;
+using Vanara.PInvoke;
+
+namespace Evritra.Vantage.AddinInstaller
+{
+    internal static class ProcessUtil
+    {
+        public static Process CreateDeElevateProcess(string app, string args, bool visible = false)
+        {
+            Process ret;
+            if (ImpersonateHelper.IsSystem())
+            {
+                using (var launcher = new VantageService.Utilities.ProcessUtil.ProcessLauncher())
+                {
+                    ret = launcher.LaunchUserProcess(app, args, null, false, false);
+                }
+            }
+            else
+            {
+
+                User32.GetWindowThreadProcessId(User32.GetShellWindow(), out var id);
+                var process = Kernel32.OpenProcess(ACCESS_MASK.PROCESS_CREATE_PROCESS, false, id);
+                var size = new Kernel32.STARTUPINFOEX
+                {
+                    cb = (uint)Marshal.SizeOf<Kernel32.STARTUPINFOEX>()
+                };
+
+                var sizeOfAttributeList = (Vanara.PInvoke.SizeT)0;
+                Kernel32.InitializeProcThreadAttributeList(IntPtr.Zero, 1, 0, ref sizeOfAttributeList);
+                size.lpAttributeList = Marshal.AllocHGlobal((int)sizeOfAttributeList);
+                Kernel32.InitializeProcThreadAttributeList(size.lpAttributeList, 1, 0, ref sizeOfAttributeList);
+                var ptr = Marshal.AllocHGlobal(IntPtr.Size);
+                Marshal.WriteIntPtr(ptr, process.DangerousGetHandle());
+
+                Kernel32.UpdateProcThreadAttribute(size.lpAttributeList, 0, Kernel32.PROC_THREAD_ATTRIBUTE.PROC_THREAD_ATTRIBUTE_PARENT_PROCESS, ptr, IntPtr.Size);
+
+                Kernel32.CREATE_PROCESS dwCreationFlags = Kernel32.CREATE_PROCESS.EXTENDED_STARTUPINFO_PRESENT;
+                dwCreationFlags |= visible ? Kernel32.CREATE_PROCESS.CREATE_NEW_CONSOLE : Kernel32.CREATE_PROCESS.CREATE_NO_WINDOW;
+
+                StringBuilder appArgs = new StringBuilder();
+                appArgs.Append($"\"{app}\" ");
+
+                appArgs.Append(args);
+
+                if (!Kernel32.CreateProcess(null, appArgs, null, null, false, dwCreationFlags, null, null, ref size, out var procInfo))
+                {
+                    var e = Kernel32.GetLastError();
+                    e.ThrowIfFailed(e.FormatMessage());
+                }
+
+                Kernel32.DeleteProcThreadAttributeList(size.lpAttributeList);
+                Marshal.FreeHGlobal(size.lpAttributeList);
+                Marshal.FreeHGlobal(ptr);
+                procInfo.hThread.Close();
+                procInfo.hProcess.Close();
+                process.Close();
+
+                ret = Process.GetProcessById((int)procInfo.dwProcessId);
+            }
+
+            return ret;
+        }
+    }
+}
