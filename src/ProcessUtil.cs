@@ -23,10 +23,10 @@ namespace Evritra.Vantage.AddinInstaller
             {
 
                 User32.GetWindowThreadProcessId(User32.GetShellWindow(), out var id);
-                var process = Kernel32.OpenProcess(ACCESS_MASK.PROCESS_CREATE_PROCESS, false, id);
+                var process = Kernel32.OpenProcess((uint)Kernel32.ProcessAccess.PROCESS_CREATE_PROCESS, false, id);
                 var size = new Kernel32.STARTUPINFOEX
                 {
-                    cb = (uint)Marshal.SizeOf<Kernel32.STARTUPINFOEX>()
+                    StartupInfo = { cb = (uint)Marshal.SizeOf<Kernel32.STARTUPINFOEX>() }
                 };
 
                 var sizeOfAttributeList = (Vanara.PInvoke.SizeT)0;
