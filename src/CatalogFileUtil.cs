@@ -57,7 +57,8 @@ namespace Evritra.Vantage.AddinInstaller
 
 			// strFile is matched against the name given when the catalog was added, not a full
 			// path.
-			if (!NativeMethods.CryptCATAdminRemoveCatalog(hcatadmin, strFile, 0))
+			bool removed = NativeMethods.CryptCATAdminRemoveCatalog(hcatadmin, strFile, 0);
+			if (!removed)
 			{
 				LogUtil.Logger.Trace("CAPI Error: Unable to remove catalog");
 			}
@@ -71,7 +72,7 @@ namespace Evritra.Vantage.AddinInstaller
 				NativeMethods.CryptCATAdminReleaseContext(hcatadmin, 0);
 				LogUtil.Logger.Trace(strFile + " cleanup successfully");
 			}
-			return true;
+			return removed;
 		}
 
 		/// <summary>
@@ -135,7 +136,7 @@ namespace Evritra.Vantage.AddinInstaller
 				[In] IntPtr catAdminHandle,
 				[In, MarshalAs(UnmanagedType.LPWStr)] string strFile,
 				[In, MarshalAs(UnmanagedType.LPWStr)] string strBase,
-				[In] long flags);
+				[In] int flags);
 
 			[DllImport(
 				WintrustDll,

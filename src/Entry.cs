@@ -252,23 +252,30 @@ namespace Evritra.Vantage.AddinInstaller
                         continue;
                     }
 
-                    var src = dir.FullName + "\\AddinManifest.xml";
-                    var dest = VantageConfigUtil.AddinRootFolder + "\\" + dir.Name + "\\AddinManifest.xml";
-                    var manifest = AddinManifest.FromXml(File.ReadAllText(src, Encoding.UTF8));
-
-                    switch (manifest.RunAs)
+                    try
                     {
-                        case RunAs.Software:
-                            UserAddins.Add(manifest.Name);
-                            break;
-                        case RunAs.System:
-                            SystemAddins.Add(manifest.Name);
-                            break;
+                        var src = dir.FullName + "\\AddinManifest.xml";
+                        var dest = VantageConfigUtil.AddinRootFolder + "\\" + dir.Name + "\\AddinManifest.xml";
+                        var manifest = AddinManifest.FromXml(File.ReadAllText(src, Encoding.UTF8));
+
+                        switch (manifest.RunAs)
+                        {
+                            case RunAs.Software:
+                                UserAddins.Add(manifest.Name);
+                                break;
+                            case RunAs.System:
+                                SystemAddins.Add(manifest.Name);
+                                break;
+                        }
+
+                        FileUtil.Copy(src, dest);
+
+                        InstallAddinCatalog(manifest);
                     }
-
-                    FileUtil.Copy(src, dest);
-
-                    InstallAddinCatalog(manifest);
+                    catch (Exception e)
+                    {
+                        LogUtil.Logger.Warn(e.Message);
+                    }
                 }
 
                 var task = CreateUserExecutionTask("/di");

@@ -49,17 +49,22 @@ namespace Evritra.Vantage.AddinInstaller
                 if (!Kernel32.CreateProcess(null, appArgs, null, null, false, dwCreationFlags, null, null, ref size, out var procInfo))
                 {
                     var e = Kernel32.GetLastError();
+                    Kernel32.DeleteProcThreadAttributeList(size.lpAttributeList);
+                    Marshal.FreeHGlobal(size.lpAttributeList);
+                    Marshal.FreeHGlobal(ptr);
+                    process.Close();
                     e.ThrowIfFailed(e.FormatMessage());
                 }
 
                 Kernel32.DeleteProcThreadAttributeList(size.lpAttributeList);
                 Marshal.FreeHGlobal(size.lpAttributeList);
                 Marshal.FreeHGlobal(ptr);
+
+                // Looked up while procInfo.hProcess is still open, so the id cannot yet belong to another process.
+                ret = Process.GetProcessById((int)procInfo.dwProcessId);
                 procInfo.hThread.Close();
                 procInfo.hProcess.Close();
                 process.Close();
-
-                ret = Process.GetProcessById((int)procInfo.dwProcessId);
             }
 
             return ret;

@@ -105,7 +105,7 @@ int CryptCATAdminReleaseContext(CatAdmin *admin, uint32_t flags)
     return 1;
 }
 
-void *CryptCATAdminAddCatalog(CatAdmin *admin, const uint16_t *file, const uint16_t *name, uint64_t flags)
+void *CryptCATAdminAddCatalog(CatAdmin *admin, const uint16_t *file, const uint16_t *name, uint32_t flags)
 {
     char source[4096], base[1024], dest[8192];
     to_utf8(file, source, sizeof(source));

@@ -35,6 +35,8 @@ namespace AddinInstaller.Tests
                 var update = Directory.CreateDirectory(Path.Combine(machine.Folder("updates"), "SystemAddin")).FullName;
                 File.WriteAllText(Path.Combine(update, "State"), "ready");
                 File.WriteAllText(Path.Combine(update, "AddinManifest.xml"), Machine.Manifest("SystemAddin", "2.0.0.0"));
+                var withoutManifest = Directory.CreateDirectory(Path.Combine(machine.Folder("updates"), "OtherAddin")).FullName;
+                File.WriteAllText(Path.Combine(withoutManifest, "State"), "ready");
 
                 machine.Run("/update", machine.Folder("updates"));
 
