@@ -46,25 +46,27 @@ namespace Evritra.Vantage.AddinInstaller
 
                 appArgs.Append(args);
 
-                if (!Kernel32.CreateProcess(null, appArgs, null, null, false, dwCreationFlags, null, null, ref size, out var procInfo))
+                Kernel32.SafePROCESS_INFORMATION procInfo;
+                try
                 {
-                    var e = Kernel32.GetLastError();
+                    if (!Kernel32.CreateProcess(null, appArgs, null, null, false, dwCreationFlags, null, null, ref size, out procInfo))
+                    {
+                        var e = Kernel32.GetLastError();
+                        e.ThrowIfFailed(e.FormatMessage());
+                    }
+                }
+                finally
+                {
                     Kernel32.DeleteProcThreadAttributeList(size.lpAttributeList);
                     Marshal.FreeHGlobal(size.lpAttributeList);
                     Marshal.FreeHGlobal(ptr);
                     process.Close();
-                    e.ThrowIfFailed(e.FormatMessage());
                 }
-
-                Kernel32.DeleteProcThreadAttributeList(size.lpAttributeList);
-                Marshal.FreeHGlobal(size.lpAttributeList);
-                Marshal.FreeHGlobal(ptr);
 
                 // Looked up while procInfo.hProcess is still open, so the id cannot yet belong to another process.
                 ret = Process.GetProcessById((int)procInfo.dwProcessId);
                 procInfo.hThread.Close();
                 procInfo.hProcess.Close();
-                process.Close();
             }
 
             return ret;
