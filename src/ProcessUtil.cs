@@ -23,20 +23,20 @@ namespace Evritra.Vantage.AddinInstaller
             {
 
                 User32.GetWindowThreadProcessId(User32.GetShellWindow(), out var id);
-                var process = Kernel32.OpenProcess((uint)Kernel32.ProcessAccess.PROCESS_CREATE_PROCESS, false, id);
-                var size = new Kernel32.STARTUPINFOEX
+                var shellProcess = Kernel32.OpenProcess((uint)Kernel32.ProcessAccess.PROCESS_CREATE_PROCESS, false, id);
+                var startupInfo = new Kernel32.STARTUPINFOEX
                 {
                     StartupInfo = { cb = (uint)Marshal.SizeOf<Kernel32.STARTUPINFOEX>() }
                 };
 
-                var sizeOfAttributeList = (Vanara.PInvoke.SizeT)0;
+                SizeT sizeOfAttributeList = 0;
                 Kernel32.InitializeProcThreadAttributeList(IntPtr.Zero, 1, 0, ref sizeOfAttributeList);
-                size.lpAttributeList = Marshal.AllocHGlobal((int)sizeOfAttributeList);
-                Kernel32.InitializeProcThreadAttributeList(size.lpAttributeList, 1, 0, ref sizeOfAttributeList);
-                var ptr = Marshal.AllocHGlobal(IntPtr.Size);
-                Marshal.WriteIntPtr(ptr, process.DangerousGetHandle());
+                startupInfo.lpAttributeList = Marshal.AllocHGlobal((int)sizeOfAttributeList);
+                Kernel32.InitializeProcThreadAttributeList(startupInfo.lpAttributeList, 1, 0, ref sizeOfAttributeList);
+                var parentHandlePointer = Marshal.AllocHGlobal(IntPtr.Size);
+                Marshal.WriteIntPtr(parentHandlePointer, shellProcess.DangerousGetHandle());
 
-                Kernel32.UpdateProcThreadAttribute(size.lpAttributeList, 0, Kernel32.PROC_THREAD_ATTRIBUTE.PROC_THREAD_ATTRIBUTE_PARENT_PROCESS, ptr, IntPtr.Size);
+                Kernel32.UpdateProcThreadAttribute(startupInfo.lpAttributeList, 0, Kernel32.PROC_THREAD_ATTRIBUTE.PROC_THREAD_ATTRIBUTE_PARENT_PROCESS, parentHandlePointer, IntPtr.Size);
 
                 Kernel32.CREATE_PROCESS dwCreationFlags = Kernel32.CREATE_PROCESS.EXTENDED_STARTUPINFO_PRESENT;
                 dwCreationFlags |= visible ? Kernel32.CREATE_PROCESS.CREATE_NEW_CONSOLE : Kernel32.CREATE_PROCESS.CREATE_NO_WINDOW;
@@ -49,7 +49,7 @@ namespace Evritra.Vantage.AddinInstaller
                 Kernel32.SafePROCESS_INFORMATION procInfo;
                 try
                 {
-                    if (!Kernel32.CreateProcess(null, appArgs, null, null, false, dwCreationFlags, null, null, ref size, out procInfo))
+                    if (!Kernel32.CreateProcess(null, appArgs, null, null, false, dwCreationFlags, null, null, ref startupInfo, out procInfo))
                     {
                         var e = Kernel32.GetLastError();
                         e.ThrowIfFailed(e.FormatMessage());
@@ -57,10 +57,10 @@ namespace Evritra.Vantage.AddinInstaller
                 }
                 finally
                 {
-                    Kernel32.DeleteProcThreadAttributeList(size.lpAttributeList);
-                    Marshal.FreeHGlobal(size.lpAttributeList);
-                    Marshal.FreeHGlobal(ptr);
-                    process.Close();
+                    Kernel32.DeleteProcThreadAttributeList(startupInfo.lpAttributeList);
+                    Marshal.FreeHGlobal(startupInfo.lpAttributeList);
+                    Marshal.FreeHGlobal(parentHandlePointer);
+                    shellProcess.Close();
                 }
 
                 // Looked up while procInfo.hProcess is still open, so the id cannot yet belong to another process.
