@@ -53,7 +53,7 @@ namespace Evritra.Vantage.AddinInstaller
             // verify vantagesvc.exe
             if (!Regex.IsMatch(mode, "/d[ir]"))
             {
-                if (!System.Diagnostics.Process.GetCurrentProcess().IsParentProcessTrusted())
+                if (!Process.GetCurrentProcess().IsParentProcessTrusted())
                 {
                     LogUtil.Logger.Fatal("Parent Process not trusted");
                     return;
@@ -61,7 +61,7 @@ namespace Evritra.Vantage.AddinInstaller
             }
 
             var restArgs = args.Skip(1).ToArray();
-            switch (args[0])
+            switch (mode)
             {
                 case "/installFrom":
                     InitialCatalogInstallation();
@@ -76,7 +76,7 @@ namespace Evritra.Vantage.AddinInstaller
                     LegacyUpdate(args[1]);
                     break;
                 case "/fullUninstall":
-                    FullUnInstall();
+                    FullUninstall();
                     break;
                 case "/removeInapplicables":
                     RemoveInapplicableAddins(restArgs);
@@ -188,7 +188,7 @@ namespace Evritra.Vantage.AddinInstaller
                         }
 
                         string manifestContent = File.ReadAllText(manifestPath, Encoding.UTF8);
-                        if (!CvHelper.IsXmlStringTrusted(manifestContent, out var msg))
+                        if (!CvHelper.IsXmlStringTrusted(manifestContent, out _))
                         {
                             continue;
                         }
@@ -220,7 +220,7 @@ namespace Evritra.Vantage.AddinInstaller
                         }
                     }
 
-                    var updateTask = CreateUserExecutionTask(" /di");
+                    var updateTask = CreateUserExecutionTask("/di");
                     AddinInstall.Execute(SystemAddins.ToArray());
                     updateTask.Wait();
 
@@ -301,7 +301,7 @@ namespace Evritra.Vantage.AddinInstaller
             }
         }
 
-        private static void FullUnInstall()
+        private static void FullUninstall()
         {
             try
             {
@@ -437,9 +437,9 @@ namespace Evritra.Vantage.AddinInstaller
             {
                 var isSet = Device.Registry.QueryValue(VantageServiceKey, SacSupportValueName, true);
                 var isSetV42 = Device.Registry.QueryValue(VantageServiceKey, SacSupportValueNameV42, true);
-                if (bool.TryParse(isSet, out var result1) && bool.TryParse(isSetV42, out var result2))
+                if (bool.TryParse(isSet, out var sacSupport) && bool.TryParse(isSetV42, out var sacSupportV42))
                 {
-                    return result1 && result2;
+                    return sacSupport && sacSupportV42;
                 }
             }
             catch
